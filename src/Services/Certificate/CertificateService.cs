@@ -92,7 +92,7 @@ namespace lorneZa.Services.Certificate
 
         public void SaveCertificate(X509Certificate2 certificate)
         {
-            X509Store store = new X509Store("pelvaRia", StoreLocation.LocalMachine);
+            X509Store store = new X509Store("pelvaRia", OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
 
             store.Add(certificate);
@@ -102,7 +102,7 @@ namespace lorneZa.Services.Certificate
 
         public X509Certificate2? LoadCertificate(string subject)
         {
-            using var store = new X509Store("pelvaRia", StoreLocation.LocalMachine);
+            using var store = new X509Store("pelvaRia", OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
 
             if (store.IsOpen)

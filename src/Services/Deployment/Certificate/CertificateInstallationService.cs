@@ -28,7 +28,7 @@ namespace lorneZa.Services.Deployment.Certificate
 
                 using var certificate = LoadCertificate(certificateBytes, password, request.CertificateFormat);
 
-                using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                using var store = new X509Store(StoreName.My, OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
 
                 var existingCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false);

@@ -1,4 +1,3 @@
-using lorneZa.Exceptions;
 using Microsoft.Web.XmlTransform;
 
 namespace lorneZa.Services.Deployment.ConfigTransform
