@@ -7,6 +7,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 [ -x .tools/pwsh ] || dotnet tool install --tool-path .tools PowerShell --version 7.6.10
 export PATH="$PWD/.tools:$PATH" PSModulePath="$PWD/stubs${PSModulePath:+:$PSModulePath}"
+# pwsh writes its errors without colour codes, as Windows PowerShell does.
+export NO_COLOR=1
 case "${1:-}" in
   test)
     dotnet test src/UnitTests ;;
