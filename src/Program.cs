@@ -135,8 +135,7 @@ public class Program
          {
             Console.WriteLine("Generating a replacement pelvaRia Agent certificate...");
 
-            // A new certificate is generated and saved on every call, with no check for an
-            // existing one.
+            // A new certificate is generated on every call and takes the place of the existing one.
             using (var certificate = certificateService.GenerateCertificate("pelvaRia Agent"))
             {
                certificateService.SaveCertificate(certificate);

@@ -95,6 +95,9 @@ namespace lorneZa.Services.Certificate
             X509Store store = new X509Store("pelvaRia", OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
             store.Open(OpenFlags.MaxAllowed);
 
+            // The saved certificate takes the place of those with the same subject, so
+            // LoadCertificate finds only this one.
+            store.RemoveRange(store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, certificate.Subject, false));
             store.Add(certificate);
 
             store.Close();
