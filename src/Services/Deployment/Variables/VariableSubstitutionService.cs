@@ -92,11 +92,10 @@ namespace lorneZa.Services.Deployment.Variables
 					// Regex pattern matches "#{...}" tokens
 					string patternTwo = @"(#{.*?})";
 
-					// Only the first token on the line is parsed, and only its variable picks the
-					// value.
-					Match secondMatch = Regex.Match(line, patternTwo);
-
-					if (secondMatch.Success)
+					// Each token on the line is parsed, and its own variable picks its value. A
+					// MatchEvaluator is used so '$' in a value is inserted as written, not read as a
+					// group reference. A line with no token is kept as it is.
+					var preparedLine = Regex.Replace(line, patternTwo, secondMatch =>
 					{
 						string patternOriginalVariable = @"#\{(?<variable_name>[a-zA-Z_][a-zA-Z0-9_]*)\}";
 
@@ -145,17 +144,7 @@ namespace lorneZa.Services.Deployment.Variables
 										replacementValue = foundScopedValue.Value;
 									}
 
-									// The replacement uses the full "#{...}" pattern, so every
-									// token on the line gets this one variable's value, e.g.
-									// "#{A}-#{B}" becomes "v-v" when A is v. A MatchEvaluator is
-									// used so '$' in the value is inserted as written, not read as
-									// a group reference.
-									var preparedLine = Regex.Replace(line, patternTwo, _ => replacementValue);
-
-									preparedLines.Add(preparedLine);
-
-									// Move on to the next line
-									continue;
+									return replacementValue;
 								}
 
 								// No scoped value matches the target environment, so look for an unscoped value
@@ -191,12 +180,7 @@ namespace lorneZa.Services.Deployment.Variables
 										replacementValue = foundUnscopedValue.Value;
 									}
 
-									var preparedLine = Regex.Replace(line, patternTwo, _ => replacementValue);
-
-									preparedLines.Add(preparedLine);
-
-									// Move on to the next line
-									continue;
+									return replacementValue;
 								}
 								else
 								{
@@ -217,12 +201,9 @@ namespace lorneZa.Services.Deployment.Variables
 							// Can't parse the variable placeholder
 							throw new VariableSubstitutionPhaseException("variable_placeholder_unparseable");
 						}
-					}
-					else
-					{
-						// Nothing to substitute, keep the line as it is.
-						preparedLines.Add(line);
-					}
+					});
+
+					preparedLines.Add(preparedLine);
 				}
 
 				// Use a .pelvaria.tmp file so we don't mess up the original file.
