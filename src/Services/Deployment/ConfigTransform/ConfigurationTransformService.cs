@@ -59,7 +59,7 @@ namespace lorneZa.Services.Deployment.ConfigTransform
             {
                 Success = true,
                 FilesTransformed = totalTransformed,
-                Details = ""
+                Details = string.Join(Environment.NewLine, details)
             });
         }
 
