@@ -8,7 +8,8 @@
 #                                      and each authentication section's enabled flag
 #   Sites/<site>/<path>/               an application or virtual directory: type, physicalPath,
 #                                      applicationPool
-# A call on a site that does not exist writes an error, as IIS does.
+# A call on a site that does not exist, or New-Item on an item that exists without -Force, writes
+# an error, as IIS does.
 
 $script:StateRoot = if ($env:IIS_STUB_STATE) { $env:IIS_STUB_STATE } else { Join-Path $PSScriptRoot 'state' }
 $null = Microsoft.PowerShell.Management\New-Item -ItemType Directory -Force -Path (Join-Path $script:StateRoot 'AppPools'), (Join-Path $script:StateRoot 'Sites')
@@ -28,11 +29,16 @@ function Get-SitePath([string]$Name) {
 
 function New-Item {
     [CmdletBinding()]
-    param([Parameter(Position = 0)][string]$Path, [string]$Name, [string]$Type, [string]$PhysicalPath)
+    param([Parameter(Position = 0)][string]$Path, [string]$Name, [string]$Type, [string]$PhysicalPath, [switch]$Force)
     if ($Name) { $Path = "$Path\$Name" }
     $item = Get-StatePath $Path
     if (-not (Test-Path -LiteralPath (Split-Path $item -Parent))) {
         Write-Error "Cannot find the parent of '$Path'." -Category ObjectNotFound
+        return
+    }
+    # As IIS does, an item that exists is only replaced with -Force.
+    if ((Test-Path -LiteralPath $item) -and -not $Force) {
+        Write-Error "'$Path' already exists; use -Force to replace it." -Category ResourceExists
         return
     }
     $null = Microsoft.PowerShell.Management\New-Item -ItemType Directory -Force -Path $item
