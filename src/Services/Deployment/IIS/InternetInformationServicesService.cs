@@ -109,7 +109,7 @@ namespace lorneZa.Services.Deployment.IIS
             "\n" +
             "param([string]$VirtualDirectoryPath, [string]$PhysicalPath)\n" +
             "Import-Module WebAdministration\n" +
-            "$null = New-Item $VirtualDirectoryPath -Type VirtualDirectory -PhysicalPath $PhysicalPath\n";
+            "$null = New-Item $VirtualDirectoryPath -Type VirtualDirectory -PhysicalPath $PhysicalPath -Force\n";
 
         public InternetInformationServicesService()
         {

@@ -67,12 +67,13 @@ namespace lorneZa.UnitTests.Services.Deployment
                 ActionIisWebSiteWebApplicationApplicationPoolName = "api pool",
                 ActionIisWebSiteWebApplicationVirtualPath = "api",
             });
-            var virtualDirectory = await Deploy(2, new
+            Task<SetIISPropertiesResponse> DeployVirtualDirectory(int deploymentId) => Deploy(deploymentId, new
             {
                 ActionIisWebSiteDeploymentType = "iisvirtualdirectory",
                 ActionIisWebSiteVirtualDirectoryParentWebsiteName = _site,
                 ActionIisWebSiteVirtualDirectoryVirtualPath = "media",
             });
+            var virtualDirectory = await DeployVirtualDirectory(2);
 
             Assert.True(update.Success, update.ErrorMessage);
             Assert.True(application.Success, application.ErrorMessage);
@@ -82,6 +83,11 @@ namespace lorneZa.UnitTests.Services.Deployment
             Assert.Equal(serving, SiteState(_site, "api", "physicalPath"));
             Assert.Equal("api pool", SiteState(_site, "api", "applicationPool"));
             Assert.Equal("VirtualDirectory", SiteState(_site, "media", "type"));
+
+            var redeployed = await DeployVirtualDirectory(3);
+
+            Assert.True(redeployed.Success, redeployed.ErrorMessage);
+            Assert.Equal(AgentFactory.ServingDirectory(_project, 3), SiteState(_site, "media", "physicalPath"));
         }
 
         [Theory]
