@@ -123,7 +123,8 @@ namespace lorneZa.Services.Deployment.ConfigTransform
                         if (wildcardValue != null)
                         {
                             var targetName = Path.GetFileName(targetPattern).Replace("*", wildcardValue);
-                            var targetDir = Path.GetDirectoryName(targetPattern);
+                            // A "**" directory part, as in **/Web.config, means the transform's own folder.
+                            var targetDir = Path.GetDirectoryName(targetPattern)?.Replace("**", "").Trim('/', '\\');
 
                             string targetFile;
                             if (!string.IsNullOrEmpty(targetDir))
@@ -246,7 +247,8 @@ namespace lorneZa.Services.Deployment.ConfigTransform
         {
             var matches = new List<string>();
             var fileName = Path.GetFileName(pattern);
-            var dirPart = Path.GetDirectoryName(pattern);
+            // A "**" directory part matches any folder, so **/*.config matches anywhere.
+            var dirPart = Path.GetDirectoryName(pattern)?.Replace("**", "").Trim('/', '\\');
 
             var files = Directory.GetFiles(servingDirectory, fileName, SearchOption.AllDirectories);
             foreach (var file in files)

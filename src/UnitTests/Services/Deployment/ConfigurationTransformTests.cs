@@ -58,11 +58,14 @@ namespace lorneZa.UnitTests.Services.Deployment
             Write("sub/Web.extra.config", Insert("Wildcard"));
             Write("App.config", Target);
             Write("Custom.config", Insert("Explicit"));
+            Write("deep/x/Site.config", Target);
+            Write("deep/x/Site.sample.config", Insert("Recursive"));
 
-            var response = await Transform(false, "", "*.extra.config => Web.config\r\nCustom.config => App.config");
+            var response = await Transform(false, "", "*.extra.config => Web.config\r\nCustom.config => App.config\n**/*.sample.config => **/Site.config");
 
             Assert.True(response.Success, response.ErrorMessage);
-            Assert.Equal(2, response.FilesTransformed);
+            Assert.Equal(3, response.FilesTransformed);
+            Assert.Contains("Recursive", File.ReadAllText(Path.Combine(_serving, "deep", "x", "Site.config")));
             Assert.Contains("Wildcard", File.ReadAllText(Path.Combine(_serving, "sub", "Web.config")));
             Assert.Contains("Explicit", File.ReadAllText(Path.Combine(_serving, "App.config")));
             Assert.False(File.Exists(Path.Combine(_serving, "Custom.config")));
