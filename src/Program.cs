@@ -169,8 +169,8 @@ public class Program
          }
       }
 
-      // An empty or missing value means this is a first run. An interactive prompt follows, so an
-      // unattended service start with no stored thumbprint blocks on console input.
+      // An empty or missing value means this is a first run. An interactive prompt follows; an
+      // unattended service start, whose console input is closed, stops with exit code 1 instead.
       string serverThumbPrint = AgentConfigurationService.GetServerCertificateThumbprint();
 
       if (string.IsNullOrEmpty(serverThumbPrint))
@@ -184,6 +184,14 @@ public class Program
          // check.
          while (string.IsNullOrWhiteSpace(serverThumbPrint) || string.IsNullOrEmpty(serverThumbPrint))
          {
+            // Console input is closed, so no thumbprint can ever be read.
+            if (serverThumbPrint == null)
+            {
+               Console.WriteLine("No console input to read the pelvaRia Server certificate thumbprint from. pelvaRia Agent is shutting down.");
+               Log.Error("No pelvaRia Server certificate thumbprint is stored and none can be read from the console. pelvaRia Agent is shutting down.");
+               Environment.Exit(1);
+            }
+
             Console.WriteLine("Invalid certificate thumbprint.");
             Console.WriteLine("Input pelvaRia Server certificate thumbprint as shown on https://YOURSERVER/configuration/thumbprint section in your pelvaRia Server dashboard.");
             Console.Write("Input pelvaRia Server certificate thumbprint: ");

@@ -1,5 +1,6 @@
 using lorneZa.Services.Configuration;
 using Microsoft.Extensions.Configuration;
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace lorneZa.UnitTests.Services.Configuration
@@ -25,6 +26,39 @@ namespace lorneZa.UnitTests.Services.Configuration
             var actual = AgentConfigurationService.GetServerCertificateThumbprint();
 
             Assert.Equal(expected, actual);
+        }
+
+        [Fact]
+        public void FirstRun_StopsWhenConsoleInputIsClosed()
+        {
+            // The agent, run from a copy whose appsettings.json stores no server thumbprint.
+            var directory = Directory.CreateTempSubdirectory("pelvaria-first-run").FullName;
+            try
+            {
+                foreach (var file in Directory.GetFiles(AgentFactory.AgentDirectory, "*.dll").Concat(Directory.GetFiles(AgentFactory.AgentDirectory, "lorneZa.*.json")))
+                    File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
+                File.WriteAllText(Path.Combine(directory, "appsettings.json"), "{ \"pelvaRiaServerThumbprint\": \"\" }");
+
+                using var agent = Process.Start(new ProcessStartInfo("dotnet", "lorneZa.dll")
+                {
+                    WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true,
+                })!;
+                agent.StandardInput.Close();
+                agent.BeginOutputReadLine();
+                var exited = agent.WaitForExit(30000);
+                if (!exited)
+                {
+                    agent.Kill(true);
+                    agent.WaitForExit();
+                }
+
+                Assert.True(exited, "The agent kept asking for the thumbprint on closed console input.");
+                Assert.Equal(1, agent.ExitCode);
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
         }
     }
 }
