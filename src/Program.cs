@@ -124,12 +124,12 @@ public class Program
 
       app.MapGrpcService<lorneZa.Services.Agent>();
 
-      string[] args2 = Environment.GetCommandLineArgs();
+      string[] commandLineArgs = Environment.GetCommandLineArgs();
 
       // The switches are tested against the host args, while this guard uses the process command
       // line, whose first entry is the executable path. With no extra arguments, both switch
       // branches are skipped.
-      if (args2.Length > 1 && args2[1] != null)
+      if (commandLineArgs.Length > 1 && commandLineArgs[1] != null)
       {
          if (args.Contains("-replace-certificate"))
          {
@@ -212,11 +212,11 @@ public class Program
             if (certificate == null)
             {
                Console.WriteLine("Generating pelvaRia Agent certificate...");
-               using (var certificate2 = certificateService.GenerateCertificate("pelvaRia Agent"))
+               using (var newCertificate = certificateService.GenerateCertificate("pelvaRia Agent"))
                {
-                  certificateService.SaveCertificate(certificate2);
+                  certificateService.SaveCertificate(newCertificate);
                   Console.WriteLine("pelvaRia Agent certificate generated and saved in Local Machine pelvaRia certificate store.");
-                  Console.WriteLine($"pelvaRia Agent certificate thumbprint: {certificate2.Thumbprint}");
+                  Console.WriteLine($"pelvaRia Agent certificate thumbprint: {newCertificate.Thumbprint}");
                   Console.WriteLine("Please save the thumprint for future reference. It will be required when adding this machine to pelvaRia Server.");
                }
             }
