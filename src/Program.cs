@@ -182,7 +182,7 @@ public class Program
 
          // Only blank input is rejected. Any non-blank text is stored as given, with no format
          // check.
-         while (string.IsNullOrWhiteSpace(serverThumbPrint) || string.IsNullOrEmpty(serverThumbPrint))
+         while (string.IsNullOrWhiteSpace(serverThumbPrint))
          {
             // Console input is closed, so no thumbprint can ever be read.
             if (serverThumbPrint == null)
