@@ -64,7 +64,7 @@ public class Program
       builder.Services.AddTransient<CertificateInstallationService>();
       builder.Services.AddTransient<ConfigurationTransformService>();
 
-      // Named HttpClient for pelvaRia Step 20 (HTTP Request). Blocks RFC1918,
+      // Named HttpClient for the pelvaRia HTTP Request step. Blocks RFC1918,
       // loopback, link-local (169.254.x cloud metadata), and CGNAT ranges at
       // TCP-connect time so a malicious / DNS-rebinding target can't reach the
       // agent's internal network. Disables redirects so the per-hop validator
