@@ -60,8 +60,7 @@ namespace lorneZa.Services.Certificate
             certificateGenerator.SetPublicKey(keyPair.Public);
 
             // Create signature factory using SHA256 with RSA encryption
-            var keys = keyPair;
-            Asn1SignatureFactory signatureFactory = new Asn1SignatureFactory("SHA256WithRSA", keys.Private);
+            Asn1SignatureFactory signatureFactory = new Asn1SignatureFactory("SHA256WithRSA", keyPair.Private);
 
             // Generate the X509 certificate
             Org.BouncyCastle.X509.X509Certificate bcCert = certificateGenerator.Generate(signatureFactory);
@@ -83,11 +82,10 @@ namespace lorneZa.Services.Certificate
             using var ms = new MemoryStream();
             store.Save(ms, password.ToCharArray(), random);
 
-            var x509cert = X509CertificateLoader.LoadPkcs12(ms.ToArray(), password,
+            return X509CertificateLoader.LoadPkcs12(ms.ToArray(), password,
                 X509KeyStorageFlags.MachineKeySet |
                 X509KeyStorageFlags.Exportable |
                 X509KeyStorageFlags.PersistKeySet);
-            return x509cert;
         }
 
         public void SaveCertificate(X509Certificate2 certificate)
