@@ -19,7 +19,7 @@ namespace lorneZa.Services.Configuration
                     options["pelvaRiaServerThumbprint"] = thumbPrint;
 
                     jsonStr = JsonSerializer.Serialize(options, new JsonSerializerOptions { WriteIndented = true });
-                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!, "appsettings.json"), jsonStr);
+                    File.WriteAllText(appSettingsFilePath, jsonStr);
 
                     Console.WriteLine("pelvaRia Server certificate configured. You must restart the agent to apply changes.");
                     Console.WriteLine("Press any key to exit.");
@@ -41,8 +41,7 @@ namespace lorneZa.Services.Configuration
                 .AddJsonFile("appsettings.json", optional: false)
                 .Build();
 
-            var value = configuration.GetValue<string>("pelvaRiaServerThumbprint", "");
-            return value!;
+            return configuration.GetValue<string>("pelvaRiaServerThumbprint", "")!;
         }
     }
 }
