@@ -33,7 +33,7 @@ namespace lorneZa.Services.Deployment.Variables
 				throw new VariableSubstitutionPhaseException("serving_directory_outside_serving_root");
 			}
 
-			string testServingDirectory = Path.Combine(servingRootDirectory, servingRelativePath);
+			string servingDirectory = Path.Combine(servingRootDirectory, servingRelativePath);
 
 			// Throws FormatException if the key is not valid Base64, before any file is touched.
 			var encryptionService = new EncryptionService(Convert.FromBase64String(request.DecryptionKey));
@@ -70,14 +70,14 @@ namespace lorneZa.Services.Deployment.Variables
 				preparedLines.Clear();
 
 				// Never let the .pelvaria.tmp + WriteAllLines path resolve outside the serving directory.
-				if (!DeploymentPathValidator.IsPathWithinBase(testServingDirectory, path))
+				if (!DeploymentPathValidator.IsPathWithinBase(servingDirectory, path))
 				{
 					// Each target is relative to the serving directory; rooted or escaping paths
 					// stop the whole run, and files already rewritten stay rewritten.
 					throw new VariableSubstitutionPhaseException("target_path_outside_serving_directory");
 				}
 
-				var filePath = Path.Combine(testServingDirectory, path);
+				var filePath = Path.Combine(servingDirectory, path);
 
 				// Fail closed when the file to substitute into does not exist.
 				if (!File.Exists(filePath))
@@ -90,32 +90,32 @@ namespace lorneZa.Services.Deployment.Variables
 				foreach (string line in lines)
 				{
 					// Regex pattern matches "#{...}" tokens
-					string patternTwo = @"(#{.*?})";
+					string tokenPattern = @"(#{.*?})";
 
 					// Each token on the line is parsed, and its own variable picks its value. A
 					// MatchEvaluator is used so '$' in a value is inserted as written, not read as a
 					// group reference. A line with no token is kept as it is.
-					var preparedLine = Regex.Replace(line, patternTwo, secondMatch =>
+					var preparedLine = Regex.Replace(line, tokenPattern, tokenMatch =>
 					{
-						string patternOriginalVariable = @"#\{(?<variable_name>[a-zA-Z_][a-zA-Z0-9_]*)\}";
+						string variableNamePattern = @"#\{(?<variable_name>[a-zA-Z_][a-zA-Z0-9_]*)\}";
 
 						// Names must start with a letter or underscore, so a token such as #{1x}
 						// or #{a-b} fails here.
-						Match matchOriginalVariable = Regex.Match(secondMatch.Value, patternOriginalVariable);
+						Match variableNameMatch = Regex.Match(tokenMatch.Value, variableNamePattern);
 
-						if (matchOriginalVariable.Success)
+						if (variableNameMatch.Success)
 						{
-							var variableName = matchOriginalVariable.Groups["variable_name"].Value;
+							var variableName = variableNameMatch.Groups["variable_name"].Value;
 
-							var foundOriginalVariable = projectVariables.Variables.FirstOrDefault(x => x.Name == variableName);
+							var foundVariable = projectVariables.Variables.FirstOrDefault(x => x.Name == variableName);
 
-							if (foundOriginalVariable != null)
+							if (foundVariable != null)
 							{
 								#region Scoped value
 
 								// The first value whose environment list contains the target wins,
 								// so order in the snapshot decides between overlapping scopes.
-								var foundScopedValue = foundOriginalVariable.Values.FirstOrDefault(x => x.Scope.Environment.Contains(request.TargetEnvironment));
+								var foundScopedValue = foundVariable.Values.FirstOrDefault(x => x.Scope.Environment.Contains(request.TargetEnvironment));
 
 								if (foundScopedValue != null)
 								{
@@ -152,7 +152,7 @@ namespace lorneZa.Services.Deployment.Variables
 
 								#region Unscoped value //also known as default value
 
-								var foundUnscopedValue = foundOriginalVariable.Values.FirstOrDefault(x => x.Scope.Environment.Count == 0);
+								var foundUnscopedValue = foundVariable.Values.FirstOrDefault(x => x.Scope.Environment.Count == 0);
 
 								if (foundUnscopedValue != null)
 								{
