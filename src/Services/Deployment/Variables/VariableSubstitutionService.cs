@@ -14,10 +14,6 @@ namespace lorneZa.Services.Deployment.Variables
 			// All working paths hang off the agent's own install folder.
 			string pelvaRiaDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
 
-			string tempDownloadDirectory = Path.Combine(pelvaRiaDirectory, "workbench", request.ProjectName, request.ReleaseVersion, $"deployment_{request.DeploymentId}");
-
-			string tempPackageDirectory = Path.Combine(tempDownloadDirectory, request.PackageName);
-
 			string servingRootDirectory = Path.Combine(pelvaRiaDirectory, "serving");
 
 			string servingRelativePath = Path.Combine(
@@ -233,14 +229,12 @@ namespace lorneZa.Services.Deployment.Variables
 
 			#region After everything is processed, return a response
 
-			var response = new AgentService.VariableSubstitutionResponse
+			return new AgentService.VariableSubstitutionResponse
 			{
 				Success = true,
 
 				FilesProcessed = paths.Count()
 			};
-
-			return response;
 			#endregion
 		}
 	}
