@@ -69,10 +69,7 @@ namespace lorneZa.Services.Encryption
 			var ivParam = new ParametersWithIV(keyParam, Org.BouncyCastle.Utilities.Encoders.Base64.Decode(iv));
 			var cipher = CipherUtilities.GetCipher(CIPHER);
 
-			if (encrypt)
-				cipher.Init(true, ivParam);
-			else
-				cipher.Init(false, ivParam);
+			cipher.Init(encrypt, ivParam);
 
 			return cipher;
 		}
