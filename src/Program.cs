@@ -28,7 +28,7 @@ public class Program
          .MinimumLevel.Information()
          .WriteTo.File(
             Path.Combine(
-               Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
+               Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
                "Logs", "pelvaRia_agent_log_.txt"
             ),
             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
@@ -233,7 +233,7 @@ public class Program
 
       // The version is null if the file version attribute is absent, and then prints as an empty
       // string.
-      string version = System.Reflection.Assembly.GetExecutingAssembly()?.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>()?.Version;
+      string version = Assembly.GetExecutingAssembly()?.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version;
 
       Log.Information("Trusting server certificate thumbprint: {ServerThumbprint}", serverThumbPrint);
       Console.WriteLine("pelvaRia Agent version " + version + " ready.");
