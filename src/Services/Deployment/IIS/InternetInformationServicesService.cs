@@ -111,10 +111,6 @@ namespace lorneZa.Services.Deployment.IIS
             "Import-Module WebAdministration\n" +
             "$null = New-Item $VirtualDirectoryPath -Type VirtualDirectory -PhysicalPath $PhysicalPath -Force\n";
 
-        public InternetInformationServicesService()
-        {
-        }
-
         public async Task<AgentService.SetIISPropertiesResponse> SetActionProperties(AgentService.SetIISPropertiesRequest request)
         {
             try
